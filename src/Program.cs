@@ -11,7 +11,7 @@ namespace Garnolor {
 		static void Main(string[] args) {
 			// The browser starts native-messaging hosts with the calling extension's origin as the
 			// first argument.
-			if (args.Length > 0 && (args[0] == "chrome-extension://EXTENSION_ID/" || args[0] == "chrome-extension://TEST_EXTENSION_ID/")) {
+			if (args.Length > 0 && (args[0] == BrowserMasks.Origin || args[0] == BrowserMasks.ChromeStoreOrigin || args[0] == "chrome-extension://TEST_EXTENSION_ID/")) {
 				BrowserMasks.RunHost(null, null);
 				return;
 			}
