@@ -106,8 +106,8 @@ namespace Garnolor {
 			remove.Click += (sender, e) => {
 				if (list.SelectedItem != null) save(current().Where(v => v != (string)list.SelectedItem).ToArray());
 			};
-			var group = new GroupBox {Text = title, AutoSize = true};
-			var panel = new FlowLayoutPanel {FlowDirection = FlowDirection.TopDown, AutoSize = true, Dock = DockStyle.Fill};
+			var group = new GroupBox {Text = title, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink};
+			var panel = new FlowLayoutPanel {FlowDirection = FlowDirection.TopDown, AutoSize = true, Location = new Point(6, 18)};
 			panel.Controls.AddRange(new Control[] {list, entry, Row(add, remove)});
 			group.Controls.Add(panel);
 			return group;
@@ -155,7 +155,9 @@ namespace Garnolor {
 				status.Text = source == "desktop" ? "Recording. Press Stop when you are done." : "Open the link on your phone to record.";
 				stop.Enabled = true;
 				poll.Start();
-			} catch (Exception error) when (Reported(error)) {
+			// Where Windows' security calls are missing (Mono), the activity pipe cannot open: the
+			// recording does not start, and the status line says why.
+			} catch (Exception error) when (Reported(error) || error is NotImplementedException) {
 				status.Text = error.Message;
 				if (session != null) await EndRecording();
 				else record.Enabled = recordPhone.Enabled = true;
