@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -56,9 +55,9 @@ namespace Garnolor {
 								lock (gate) batch.Add(bounds, jpeg.ToArray());
 							}
 						}
-					// A frame that cannot be masked is dropped, never kept unmasked.
+					// A frame that cannot be captured or masked is dropped, never kept unmasked.
 					} catch (Exception error) when (error is IOException || error is InvalidDataException
-						|| error is TimeoutException || error is UnauthorizedAccessException || error is Win32Exception) {}
+						|| error is TimeoutException || error is UnauthorizedAccessException || error is ExternalException) {}
 				}
 			} finally {Interlocked.Exchange(ref capturing, 0);}
 		}
