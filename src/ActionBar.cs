@@ -56,7 +56,7 @@ namespace Garnolor {
 			maskInformation.Checked = store.MaskInformation;
 			maskInformation.CheckedChanged += (sender, e) => store.MaskInformation = maskInformation.Checked;
 			try {rules = store.ReadMaskRules();}
-			catch (Exception error) when (error is InvalidDataException || error is ArgumentException || error is CryptographicException) {status.Text = error.Message;}
+			catch (Exception error) when (Reported(error)) {status.Text = error.Message;}
 			test.Click += TestMicrophone;
 			record.Click += (sender, e) => StartRecording("desktop");
 			recordPhone.Click += (sender, e) => StartRecording("phone");
@@ -148,11 +148,12 @@ namespace Garnolor {
 					microphone = new Microphone(Selected.Key);
 					microphone.Start();
 					FinishDesktop();
+					status.Text = "Recording. Press Stop when you are done.";
 				} else {
 					phoneLink.Text = relay.PhoneLink(session);
 					phoneLink.Visible = true;
+					status.Text = "Open the link on your phone to record.";
 				}
-				status.Text = source == "desktop" ? "Recording. Press Stop when you are done." : "Open the link on your phone to record.";
 				stop.Enabled = true;
 				poll.Start();
 			// Where Windows' security calls are missing (Mono), the activity pipe cannot open: the
@@ -208,8 +209,10 @@ namespace Garnolor {
 			poll.Stop();
 			activity?.Set(null);
 			try {
-				capture?.Dispose();
-				if (capture != null) await Upload(session, capture.Take());
+				if (capture != null) {
+					capture.Dispose();
+					await Upload(session, capture.Take());
+				}
 			} catch (Exception error) when (Reported(error)) {status.Text = error.Message;}
 			finally {
 				microphone?.Dispose();
